@@ -46,17 +46,17 @@ public class Groesse
 /// <summary>Eine benannte Vorgabe: welche Größen, wohin.</summary>
 public class Vorgabe
 {
-    public string Id { get; set; } = "";
+    public string Id { get; set; } = Guid.NewGuid().ToString();
     public string Name { get; set; } = "";
     public List<string> Groessen { get; set; } = [];
-    public string Ziel { get; set; } = "unterordner";
+    public string Ziel { get; set; } = "daneben";
     public string? Ordner { get; set; }
-    public string Originale { get; set; } = "behalten";
-    public string Metadaten { get; set; } = "standard";
+    public string Originale { get; set; } = "papierkorb";
+    public string Metadaten { get; set; } = "alle";
     public string NameErgaenzen { get; set; } = "";
     public string CopyrightErgaenzen { get; set; } = "";
-    public string Dateidatum { get; set; } = "aufnahme";
-    public string Umbenennen { get; set; } = "nein";
+    public string Dateidatum { get; set; } = "original";
+    public string Umbenennen { get; set; } = "keine";
     public string UmbenennenText { get; set; } = "";
     public bool Wasserzeichen { get; set; }
 
@@ -109,7 +109,7 @@ public class Sitzung
 
 public class Ueberwacht
 {
-    public string Ordner { get; set; } = "";
+    public string? Ordner { get; set; }
     public string Vorgabe { get; set; } = "";
     public bool An { get; set; }
     public List<string> Bekannt { get; set; } = [];
