@@ -9,11 +9,20 @@ static class Programm
     {
         switch (args.FirstOrDefault())
         {
+            case "lizenz" or "lizenz-auffrischen" or "aktivieren" or "abmelden":
+                Lizenz.Befehl(args[0], args.ElementAtOrDefault(1));
+                return 0;
             case "auftrag" when args.Length == 2:
-                Auftrag.Ausfuehren(args[1] == "-" ? Console.In.ReadToEnd() : File.ReadAllText(args[1]));
+                // The order is read first, so the window's write never meets a closed pipe.
+                string auftrag = args[1] == "-" ? Console.In.ReadToEnd() : File.ReadAllText(args[1]);
+                // Without a test or bought licence the core does nothing else.
+                if (Lizenz.Sperre() is { } grund)
+                    Melden(new() { ["ereignis"] = "lizenz", ["grund"] = grund });
+                else
+                    Auftrag.Ausfuehren(auftrag);
                 return 0;
             default:
-                Console.Error.WriteLine("imagesize-kern auftrag DATEI|-");
+                Console.Error.WriteLine("imagesize-kern auftrag DATEI|- | lizenz | lizenz-auffrischen | aktivieren SCHLÜSSEL | abmelden");
                 return 2;
         }
     }
