@@ -81,13 +81,14 @@ sealed class Auftrag
             bool voll = g["grenze"]?.GetValue<string>() == "voll";
             string ziel = Ziel(quelle, voll ? "" : "-" + name);
             bool selbst = ersetzen && Gleich(ziel, quelle);
-            string status = "fehler";
-            string? grund = lesefehler;
+            string status;
+            string? grund;
             long nachher = 0;
             try
             {
-                if (bild == null) { }
-                else if (File.Exists(ziel) && !selbst)
+                if (bild == null)
+                    throw new IOException(lesefehler);
+                if (File.Exists(ziel) && !selbst)
                 {
                     (status, grund, nachher) = ("vorhanden", "Am Ziel liegt schon eine Datei.", new FileInfo(ziel).Length);
                 }
