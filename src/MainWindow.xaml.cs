@@ -506,6 +506,7 @@ public partial class MainWindow : Window
         foreach (string ersetzt in ersatz.Values)
             try { Directory.Delete(Path.GetDirectoryName(ersetzt)!, true); } catch { }
         laeuft = false;
+        prozess?.Dispose();
         prozess = null;
         // Only runs with at least one result go into the history and the total. Entries are stored
         // newest first.
@@ -854,11 +855,16 @@ public partial class MainWindow : Window
         s.Children.Add(an);
 
         // Autostart als Eintrag im Run-Schlüssel des angemeldeten Benutzers.
-        RegistryKey? autostart =
+        // Der Schlüssel wird für jedes Lesen und Schreiben geöffnet und gleich wieder geschlossen.
+        static RegistryKey? Run() =>
             Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true);
+        bool angemeldet;
+        using (RegistryKey? lesen = Run())
+            angemeldet = lesen?.GetValue("IMAGEsize") != null;
         s.Children.Add(Haken("Beim Anmelden öffnen", "ueberwacht.anmelden",
-            autostart?.GetValue("IMAGEsize") != null, x =>
+            angemeldet, x =>
             {
+                using RegistryKey? autostart = Run();
                 if (x)
                     autostart?.SetValue("IMAGEsize", "\"" + Environment.ProcessPath + "\"");
                 else
