@@ -1,8 +1,6 @@
 using System.IO;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using System.Runtime.InteropServices;
 namespace IMAGEsize;
 
 /// <summary>Eigenschaften einer Größe in Pixeln.</summary>

@@ -119,8 +119,8 @@ public static class Kern
                 // OnLoad decodes the frame fully, so it stays usable after the stream closes.
                 var frame = BitmapDecoder.Create(s, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
                 var enc = new JpegBitmapEncoder { QualityLevel = 100 };
-                System.Windows.Media.Imaging.BitmapMetadata? meta = null;
-                try { meta = frame.Metadata as System.Windows.Media.Imaging.BitmapMetadata; } catch { }
+                BitmapMetadata? meta = null;
+                try { meta = frame.Metadata as BitmapMetadata; } catch { }
                 // If the frame cannot be built with its metadata, it is written without it.
                 try { enc.Frames.Add(BitmapFrame.Create(frame, null, meta?.Clone(), null)); }
                 catch { enc.Frames.Clear(); enc.Frames.Add(BitmapFrame.Create(frame)); }

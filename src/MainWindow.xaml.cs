@@ -94,8 +94,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private void Navigation_SelectionChanged(object sender,
-        System.Windows.Controls.SelectionChangedEventArgs e)
+    private void Navigation_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (Navigation.SelectedItem is ListBoxItem eintrag)
         {
@@ -1041,8 +1040,7 @@ public partial class MainWindow : Window
             s.Children.Add(feld);
             s.Children.Add(Reihe(Knopf("Aktivieren", "lizenz.aktivieren", async () =>
             {
-                JsonObject antwort = await Kern.Json("aktivieren", feld.Text);
-                LizenzUebernehmen(antwort);
+                LizenzUebernehmen(await Kern.Json("aktivieren", feld.Text));
             })));
         }
         if (lizenzMeldung != "")
