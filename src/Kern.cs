@@ -108,7 +108,7 @@ public static class Kern
     /// <summary>HEIC/HEIF werden vorher an Bord in Qualität 100 umgewandelt.</summary>
     public static Dictionary<string, string> HeicUmwandeln(IEnumerable<string> quellen)
     {
-        var tmp = new Dictionary<string, string>();
+        var ersatz = new Dictionary<string, string>();
         // Folders are searched recursively. Files match by extension, ignoring case.
         foreach (var datei in quellen.SelectMany(q => Directory.Exists(q) ? Directory.EnumerateFiles(q, "*", SearchOption.AllDirectories) : [q])
                                      .Where(f => f.EndsWith(".heic", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".heif", StringComparison.OrdinalIgnoreCase)))
@@ -131,10 +131,10 @@ public static class Kern
                 var ziel = Path.Combine(zieldir, Path.GetFileNameWithoutExtension(datei) + ".jpg");
                 using (var outstream = File.Create(ziel)) enc.Save(outstream);
                 // Files that fail to convert get no entry.
-                tmp[datei] = ziel;
+                ersatz[datei] = ziel;
             }
             catch { }
         }
-        return tmp;
+        return ersatz;
     }
 }

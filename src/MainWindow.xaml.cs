@@ -383,7 +383,7 @@ public partial class MainWindow : Window
             {
                 bericht.Children.Add(Leise(
                     $"{Zahl("kleiner")} kleiner · {Zahl("unveraendert") + Zahl("vorhanden")} unverändert · {Zahl("fehler")} Fehler"));
-                StackPanel schaltoberflaechen = Reihe(Knopf("Details …", "start.details", () =>
+                StackPanel knoepfe = Reihe(Knopf("Details …", "start.details", () =>
                 {
                     // "details" is not handled in Zeichnen, so this page is set directly. Any
                     // later redraw falls back to the start page.
@@ -391,9 +391,9 @@ public partial class MainWindow : Window
                     Inhalt.Content = DetailsSeite();
                 }));
                 if (zielordner != null && Directory.Exists(zielordner))
-                    schaltoberflaechen.Children.Add(Knopf("Im Explorer zeigen", "start.explorer", () =>
+                    knoepfe.Children.Add(Knopf("Im Explorer zeigen", "start.explorer", () =>
                         Process.Start("explorer.exe", zielordner)));
-                bericht.Children.Add(schaltoberflaechen);
+                bericht.Children.Add(knoepfe);
             }
             s.Children.Add(bericht);
         }
@@ -406,8 +406,8 @@ public partial class MainWindow : Window
     {
         // Only "kleiner" and "unveraendert" go into the byte sums. "vorhanden" and "fehler" are
         // counted but add no bytes.
-        List<Ergebnis> kleiner = ergebnisse.Where(e => e.Status is "kleiner" or "unveraendert").ToList();
-        return (kleiner.Sum(e => e.Vorher), kleiner.Sum(e => e.Nachher));
+        List<Ergebnis> gemessen = ergebnisse.Where(e => e.Status is "kleiner" or "unveraendert").ToList();
+        return (gemessen.Sum(e => e.Vorher), gemessen.Sum(e => e.Nachher));
     }
 
     UIElement DetailsSeite()
@@ -498,9 +498,9 @@ public partial class MainWindow : Window
                 Zeile(zeile);
             await prozess.WaitForExitAsync();
         }
-        catch (Exception ausfuehrung)
+        catch (Exception fehler)
         {
-            meldung = "Der Rechenkern ließ sich nicht starten (" + ausfuehrung.Message + "). Bitte IMAGEsize neu entpacken.";
+            meldung = "Der Rechenkern ließ sich nicht starten (" + fehler.Message + "). Bitte IMAGEsize neu entpacken.";
         }
         foreach (string ersetzt in ersatz.Values)
             try { Directory.Delete(Path.GetDirectoryName(ersetzt)!, true); } catch { }
@@ -941,8 +941,8 @@ public partial class MainWindow : Window
             MaxHeight = 360, Margin = new Thickness(0, 10, 0, 10),
             HeadersVisibility = DataGridHeadersVisibility.Column,
         };
-        foreach (string column in new[] { "Datum", "Vorgabe", "Fotos", "Vorher", "Nachher", "Gespart" })
-            tabelle.Columns.Add(new DataGridTextColumn { Header = column, Binding = new Binding(column) });
+        foreach (string spalte in new[] { "Datum", "Vorgabe", "Fotos", "Vorher", "Nachher", "Gespart" })
+            tabelle.Columns.Add(new DataGridTextColumn { Header = spalte, Binding = new Binding(spalte) });
         s.Children.Add(tabelle);
         s.Children.Add(Reihe(
             Knopf("Als CSV sichern …", "verlauf.csv", () =>
@@ -1112,8 +1112,8 @@ public partial class MainWindow : Window
         string? ablegen = Environment.GetEnvironmentVariable("IMAGESIZE_ABLEGEN");
         if (ablegen != null)
             Ablegen(ablegen.Split(','));
-        string? ziel = Environment.GetEnvironmentVariable("IMAGESIZE_ZUSTAND");
-        if (ziel != null)
+        string? zustand = Environment.GetEnvironmentVariable("IMAGESIZE_ZUSTAND");
+        if (zustand != null)
         {
             DispatcherTimer t = new() { Interval = TimeSpan.FromMilliseconds(500) };
             t.Tick += (_, _) =>
@@ -1141,7 +1141,7 @@ public partial class MainWindow : Window
                 {
                     // The state is rewritten every 500 ms. Failed writes, for example while a
                     // reader holds the file, are skipped.
-                    File.WriteAllText(ziel, j.ToJsonString());
+                    File.WriteAllText(zustand, j.ToJsonString());
                 }
                 catch { }
             };
